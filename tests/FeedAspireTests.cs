@@ -1,6 +1,10 @@
+using System.Net.Sockets;
+using System.Reflection;
 using Aspire.Hosting;
 using Aspire.Hosting.ApplicationModel;
 using Aspire.Hosting.Azure;
+using Azure.Core;
+using Azure.Core.Pipeline;
 using GrassFeeder.Base.Entities;
 using Xunit;
 
@@ -20,6 +24,69 @@ public sealed class FeedAspireTests
         new() { Name = "Ingest", DisplayName = "Ingest", ConfigurationSelectors = ["Feed:*"], LocalConfigurationKeys = ["Feed:Interval", "Feed:Name"] },
         new() { Name = "Sweep", DisplayName = "Sweep", ConfigurationSelectors = ["Feed:*"], LocalConfigurationKeys = ["Feed:Mode"], OptionalLocalConfigurationKeys = ["Feed:Secret"] },
     ];
+
+    [Fact]
+    public void LoadFeedDevelopmentConfiguration_LayersStoreHostAndLocalDefaults()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var data = Path.Combine(directory, "store.json");
+        var pem = Path.Combine(directory, "store.pem");
+        File.WriteAllText(data, """{ "Feed:Interval": "7", "Shared:Region": "west", "Other:Key": "x" }""");
+        File.WriteAllText(
+            Path.Combine(directory, "appsettings.json"),
+            """{ "Feed": { "Interval": "1", "Name": "local", "Mode": "json", "Secret": "s" } }""");
+        string[] args = ["--Port", "5444", "--Data", data, "--Certificate", pem];
+        // The store stand-in runs inside this process, so the test needs nothing started by hand.
+        _ = Task.Run(() => Assembly.Load("AppConfigurationStore").EntryPoint!.Invoke(null, [args]));
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                using var client = new TcpClient("localhost", 5444);
+                break;
+            }
+            catch (SocketException) when (tries < 300)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        var builder = DistributedApplication.CreateBuilder();
+        builder.Configuration["APP_CONFIG_URI"] = "https://localhost:5444";
+        builder.Configuration["Feed:Mode"] = "host";
+        var defaults = builder.LoadFeedDevelopmentConfiguration(new()
+        {
+            ProjectDirectory = directory,
+            Jobs = Jobs,
+            IsSecretKey = key => key.EndsWith("Secret"),
+            SharedSelectors = ["Shared:*"],
+            Credential = DelegatedTokenCredential.Create((_, _) => new AccessToken("local", DateTimeOffset.MaxValue)),
+            ConfigureStore = store => store.ConfigureClientOptions(client => client.Transport = new HttpClientTransport(
+                new HttpClientHandler
+                {
+                    ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
+                        certificate!.ExportCertificatePem() == File.ReadAllText(pem)
+                })),
+        });
+
+        var host = builder.Configuration;
+        Assert.Equal("7", host["Feed:Interval"]);
+        Assert.Equal("west", host["Shared:Region"]);
+        Assert.Equal("local", host["Feed:Name"]);
+        Assert.Equal("host", host["Feed:Mode"]);
+        Assert.Null(host["Feed:Secret"]);
+        Assert.Equal("s", defaults["Feed:Secret"]);
+        Assert.Null(host["Other:Key"]);
+    }
+
+    [Fact]
+    public void LoadFeedDevelopmentConfiguration_BlankStoreUri_Throws()
+    {
+        var builder = DistributedApplication.CreateBuilder();
+        builder.Configuration["APP_CONFIG_URI"] = " ";
+        Assert.Throws<InvalidOperationException>(() => builder.LoadFeedDevelopmentConfiguration(
+            new() { ProjectDirectory = ".", Jobs = Jobs, IsSecretKey = _ => false }));
+    }
 
     [Fact]
     public void AddFeedJobParameters_NamesKeptKeysFlagsSecretsAndRefusesClashes()
