@@ -10,11 +10,11 @@ using Xunit;
 
 namespace GrassFeeder.Aspire.Tests;
 
-// Aspire reads the project file that a role starts, so this names one that exists.
+// The roles start the feed project stand-in, whose project file Aspire reads.
 public sealed class FeedProject : IProjectMetadata
 {
     public string ProjectPath =>
-        Path.GetFullPath("../../../../src/GrassFeeder.Aspire.csproj", AppContext.BaseDirectory);
+        Path.GetFullPath("../../../../stubs/FeedProject/FeedProject.csproj", AppContext.BaseDirectory);
 }
 
 public sealed class FeedAspireTests
