@@ -9,10 +9,8 @@ namespace Aspire.Hosting.Azure;
 public sealed class AzureStorageResource(string name) : Resource(name);
 
 public abstract class AzureStorageServiceResource(string name, AzureStorageResource storage, string port)
-    : Resource(name), IResourceWithParent<AzureStorageResource>, IResourceWithConnectionString
+    : Resource(name), IResourceWithConnectionString
 {
-    public AzureStorageResource Parent => storage;
-
     public ReferenceExpression ConnectionStringExpression =>
         ReferenceExpression.Create($"http://localhost:{port}/{storage.Name}");
 }
